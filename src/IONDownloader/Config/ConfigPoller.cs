@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using CommonDownloaderComponents;
 using Gemstone.Communication;
-using Gemstone.EventHandlerExtensions;
 using Gemstone.IONProtocol;
 using Gemstone.IONProtocol.IONClasses;
 using Gemstone.StringExtensions;
@@ -120,8 +119,7 @@ public class ConfigPoller
 
             try
             {
-                TagParser.Tags<DateTime> tags = new(DateTime.UtcNow);
-                string fileName = PollingOptions.ConfigFileNamingExpression.Interpolate(tags);
+                string fileName = PollingOptions.ConfigFileNamingExpression.Interpolate(new { NowUtc = DateTime.UtcNow });
 
                 using (StreamWriter fileWriter = File.CreateText(tempPath))
                 {
@@ -139,7 +137,7 @@ public class ConfigPoller
                 File.Move(tempPath, filePath, true);
 
                 LogDownloadedFile(filePath);
-                await Program.LogAsync($"[Config] {0:N0} registers from {readerList.Count:N0} readers written to {fileName}");
+                await Program.LogAsync($"[Config] {readerList.Sum(reader => reader.CompletedConfig.Sum(section => section.Length)):N0} registers from {readerList.Count:N0} readers written to {fileName}");
             }
             finally
             {

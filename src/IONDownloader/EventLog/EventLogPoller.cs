@@ -1,12 +1,9 @@
-using IONDownloader.Model;
 using Gemstone.Communication;
-using Gemstone.EventHandling;
 using Gemstone.IO;
 using Gemstone.IONProtocol;
 using Gemstone.IONProtocol.IONClasses;
 using Gemstone.StringExtensions;
 using Gemstone.Threading;
-using IONDownloader.DataSource;
 using openMIC.SharedAssets;
 
 namespace IONDownloader.EventLog;

@@ -1,4 +1,3 @@
-using IONDownloader.Model;
 using Gemstone.IONProtocol;
 using Gemstone.IONProtocol.IONStructureTypes;
 using System.Linq;
@@ -64,13 +63,13 @@ public class IONEventLogReader
             ReadFromNoCheckpointAsync();
 
     public Task UpdateCheckpointAsync(IONUInt checkpoint) => 
-        LogReader.UpdateCheckpointAsync(checkpoint, records: 1);
+        LogReader.UpdateCheckpointAsync(checkpoint, offset: 1);
 
     private async IAsyncEnumerable<EventLogRecord> ReadFromNoCheckpointAsync()
     {
         IONUInt position = await LogReader.ReadLogPositionAsync();
         // Stored with zero records, because none were read.
-        await LogReader.UpdateCheckpointAsync(position, records: 0);
+        await LogReader.UpdateCheckpointAsync(position, offset: 0);
         yield break;
     }
 

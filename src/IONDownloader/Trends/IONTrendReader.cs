@@ -1,4 +1,5 @@
 using Gemstone.IONProtocol;
+using IONStructureTypes = Gemstone.IONProtocol.IONStructureTypes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
