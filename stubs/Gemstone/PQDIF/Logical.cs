@@ -41,15 +41,11 @@ public static class SeriesValueType
 {
     public static readonly Guid Time = new("4d6f3a62-1c5e-4b0a-9f43-0c8e2a7d1b01");
     public static readonly Guid Val = new("4d6f3a62-1c5e-4b0a-9f43-0c8e2a7d1b02");
-    public static readonly Guid Min = new("4d6f3a62-1c5e-4b0a-9f43-0c8e2a7d1b03");
-    public static readonly Guid Max = new("4d6f3a62-1c5e-4b0a-9f43-0c8e2a7d1b04");
     public static readonly Guid Avg = new("4d6f3a62-1c5e-4b0a-9f43-0c8e2a7d1b05");
 
     internal static string ToName(Guid valueTypeID) =>
         valueTypeID == Time ? nameof(Time) :
         valueTypeID == Val ? nameof(Val) :
-        valueTypeID == Min ? nameof(Min) :
-        valueTypeID == Max ? nameof(Max) :
         valueTypeID == Avg ? nameof(Avg) :
         valueTypeID.ToString();
 }
