@@ -41,10 +41,7 @@ public class DataSourceBuilder
             _ => QuantityUnits.None
         };
 
-        ChannelDefinition channel = new(inputLabel, quantity, phase);
-        channel.SeriesDefinitions.Add(new SeriesDefinition(SeriesValueType.Time, QuantityUnits.Seconds));
-        channel.SeriesDefinitions.Add(new SeriesDefinition(SeriesValueType.Val, units));
-        DataSource.ChannelDefinitions.Add(channel);
+        AddChannel(inputLabel, quantity, phase).SeriesDefinitions.Add(new SeriesDefinition(SeriesValueType.Val, units));
     }
 
     /// <summary>
@@ -53,19 +50,24 @@ public class DataSourceBuilder
     /// </summary>
     public void InsertTrendChannel(PQDIFTrendQuantity quantity)
     {
-        ChannelDefinition? channel = DataSource.ChannelDefinitions.FirstOrDefault(definition => definition.ChannelName == quantity.ChannelName);
-
-        if (channel is null)
-        {
-            channel = new ChannelDefinition(quantity.ChannelName, quantity.QuantityMeasured, quantity.Phase);
-            channel.SeriesDefinitions.Add(new SeriesDefinition(SeriesValueType.Time, QuantityUnits.Seconds));
-            DataSource.ChannelDefinitions.Add(channel);
-        }
+        ChannelDefinition channel = DataSource.ChannelDefinitions.FirstOrDefault(definition => definition.ChannelName == quantity.ChannelName)
+            ?? AddChannel(quantity.ChannelName, quantity.QuantityMeasured, quantity.Phase);
 
         channel.SeriesDefinitions.Add(new SeriesDefinition(quantity.ValueTypeID, quantity.QuantityUnits)
         {
             QuantityCharacteristicID = quantity.QuantityCharacteristicID,
             HarmonicGroup = quantity.HarmonicGroup
         });
+    }
+
+    /// <summary>
+    /// Adds a channel definition that holds a time series.
+    /// </summary>
+    private ChannelDefinition AddChannel(string channelName, QuantityMeasured quantity, Phase phase)
+    {
+        ChannelDefinition channel = new(channelName, quantity, phase);
+        channel.SeriesDefinitions.Add(new SeriesDefinition(SeriesValueType.Time, QuantityUnits.Seconds));
+        DataSource.ChannelDefinitions.Add(channel);
+        return channel;
     }
 }

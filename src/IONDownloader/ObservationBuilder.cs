@@ -12,7 +12,10 @@ namespace IONDownloader;
 /// </summary>
 public class ObservationBuilder
 {
-    private readonly Dictionary<string, Dictionary<DateTime, int>> m_trendingTimestampIndexes = new();
+    /// <summary>
+    /// Channel instance of each trend channel, with the index of each of its timestamps.
+    /// </summary>
+    private readonly Dictionary<string, (ChannelInstance Channel, Dictionary<DateTime, int> Indexes)> m_trendingChannels = new();
 
     /// <param name="dataSource">Data source whose channels the observation fills.</param>
     /// <param name="settings">Not used; callers pass null.</param>
@@ -60,7 +63,7 @@ public class ObservationBuilder
         Observation.StartTime = observationStart;
         ChannelInstance channel = AddChannelInstance(channelName);
         channel.SeriesInstances.Add(new SeriesInstance(FindSeries(channel, SeriesValueType.Time), timestamps.Select(timestamp => (timestamp - observationStart).TotalSeconds).ToList()));
-        m_trendingTimestampIndexes[channelName] = timestamps.Select((timestamp, index) => (timestamp, index)).ToDictionary(pair => pair.timestamp, pair => pair.index);
+        m_trendingChannels[channelName] = (channel, timestamps.Select((timestamp, index) => (timestamp, index)).ToDictionary(pair => pair.timestamp, pair => pair.index));
     }
 
     /// <summary>
@@ -70,13 +73,12 @@ public class ObservationBuilder
     /// </summary>
     public void InsertTrendingData(PQDIFTrendQuantity quantity, IEnumerable<IONTrendPoint> points, double conversionFactor)
     {
-        Dictionary<DateTime, int> indexes = m_trendingTimestampIndexes[quantity.ChannelName];
+        (ChannelInstance channel, Dictionary<DateTime, int> indexes) = m_trendingChannels[quantity.ChannelName];
         double[] values = Enumerable.Repeat(double.NaN, indexes.Count).ToArray();
 
         foreach (IONTrendPoint point in points)
             values[indexes[Round(point.Timestamp.ToDateTime())]] = Convert.ToDouble(point.Value.Value, CultureInfo.InvariantCulture) * conversionFactor;
 
-        ChannelInstance channel = Observation.ChannelInstances.Last(instance => instance.Definition.ChannelName == quantity.ChannelName);
         channel.SeriesInstances.Add(new SeriesInstance(FindSeries(channel, quantity.ValueTypeID), values));
     }
 
