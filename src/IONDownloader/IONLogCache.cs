@@ -128,11 +128,12 @@ public class IONLogCache
             }
 
             // A cached record agrees with the device when it has the same position and timestamp
-            // as the device's first record, or a greater position and a greater timestamp; any
-            // other combination counts as a mismatch.
+            // as the device's first record, or another position and a greater timestamp; any
+            // other combination counts as a mismatch. Only in-range records are compared, so
+            // another position lies after the first record, also past a wrap.
             bool MatchesFirstRecord(IONLogRecord cachedRecord) =>
                 ((uint)firstRecord.LogPosition == (uint)cachedRecord.LogPosition && (ulong)firstRecord.Timestamp == (ulong)cachedRecord.Timestamp) ||
-                ((uint)firstRecord.LogPosition < (uint)cachedRecord.LogPosition && (ulong)firstRecord.Timestamp < (ulong)cachedRecord.Timestamp);
+                ((uint)firstRecord.LogPosition != (uint)cachedRecord.LogPosition && (ulong)firstRecord.Timestamp < (ulong)cachedRecord.Timestamp);
 
             string cachePath = Path.Combine(m_cacheDirectory, m_cacheLabel);
 

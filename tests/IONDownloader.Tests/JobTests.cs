@@ -42,6 +42,11 @@ public class JobTests
         Directory.Delete(meter.Destination, true);
         await meter.RunAsync("--DownloadEventData", "true", "--DownloadAfter", "2026-03-01T08:30:00");
         Assert.Equal(["[01-03-2026 09:00.00.000] Swell caused by Test"], File.ReadAllLines(Assert.Single(meter.Files("*_EventLog.txt"))));
+
+        // A seek that finds no record still ends its progress reports.
+        meter.Logs[0] = Log(10, 0);
+        (_, string output) = await meter.RunAsync("--DownloadEventData", "true", "--DownloadAfter", "2026-03-01T08:30:00");
+        Assert.Contains("[EventLog] (Seek 2026-03-01) Total", output);
     }
 
     [Fact]
@@ -60,6 +65,13 @@ public class JobTests
         Assert.Contains("Channel V1: Voltage AB", first);
         Assert.Contains("Series Val (Volts): 1 2 3 4 5 6 7 8 101 102 103 104 105 106 107 108", first);
         Assert.Contains("Series Val (Volts): 201 202", File.ReadAllText(files[1]));
+
+        // A seek whose read fails before the first set still ends its progress reports.
+        Directory.Delete(meter.Cache, true);
+        meter.Logs[0] = Log(30, 1, Event(0, T0, "Not a waveform"));
+        (exitCode, string output) = await meter.RunAsync("--DownloadEventData", "true", "--DownloadAfter", "2026-03-01T07:00:00");
+        Assert.Equal(1, exitCode);
+        Assert.Contains("[Event] (Seek 2026-03-01) Total", output);
     }
 
     [Fact]

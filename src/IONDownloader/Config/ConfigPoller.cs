@@ -58,14 +58,14 @@ public class ConfigPoller
         // Completed by the first of ConnectionEstablished or a pre-connection exception, whichever
         // happens first.
         TaskCompletionSource<object> connected = TaskCompletionSourceFactory.CreateNew<object>();
-        masterStation.ConnectionEstablished += (_, _) => connected.SetResult(null);
+        masterStation.ConnectionEstablished += (_, _) => connected.TrySetResult(null);
 
         masterStation.ProcessException += async (_, args) =>
         {
             Exception exception = args.Argument;
 
-            // Once the connection task has completed, exceptions are only logged. Calling
-            // SetException again on a completed source would throw.
+            // Once the connection task has completed, exceptions are only logged. TrySetException,
+            // since the connection may complete between the check and the set.
             if (connected.Task.IsCompleted)
             {
                 string details = PollingOptions.LogFullStackTrace ? exception.ToString() : exception.Message;
@@ -73,7 +73,7 @@ public class ConfigPoller
             }
             else
             {
-                connected.SetException(exception);
+                connected.TrySetException(exception);
             }
         };
 

@@ -40,9 +40,8 @@ public class EventLogPoller
         };
         
         TaskCompletionSource<object> connected = TaskCompletionSourceFactory.CreateNew<object>();
-        // SetResult throws if called twice, so this assumes the connection is established only
-        // once per poll.
-        masterStation.ConnectionEstablished += (_, _) => connected.SetResult(null);
+        // TrySetResult, so a connection established again, or after a failure, does not throw.
+        masterStation.ConnectionEstablished += (_, _) => connected.TrySetResult(null);
         masterStation.ProcessException += async (_, args) =>
         {
             Exception ex = args.Argument;
@@ -56,7 +55,7 @@ public class EventLogPoller
                 return;
             }
 
-            connected.SetException(ex);
+            connected.TrySetException(ex);
         };
 
         try
@@ -138,7 +137,8 @@ public class EventLogPoller
             await Program.LogAsync($"{prefix} Total waveforms downloaded: {total:N0}", logConsole: true);
         }
         
-        // Completed by the first record received, which ends the seek progress reports.
+        // Completed by the first record received, or once the read ends without one, which ends
+        // the seek progress reports.
         TaskCompletionSource<object> readStartedPromise = TaskCompletionSourceFactory.CreateNew<object>();
         Task pingTask = Task.CompletedTask;
         
@@ -192,6 +192,10 @@ public class EventLogPoller
         }
         finally
         {
+            // Ends the seek progress reports when no record arrived or the read threw.
+            if (readStartedPromise.TrySetResult(null))
+                await pingTask;
+
             // After a successful move the temp path no longer exists, and File.Delete does nothing
             // for a missing file.
             File.Delete(tempPath);

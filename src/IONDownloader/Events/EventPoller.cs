@@ -74,11 +74,13 @@ public class EventPoller
             }
             else
             {
-                // SetException throws if the task has already completed. It is reached only while
-                // connected is incomplete.
-                connected.SetException(ex);
+                // TrySetException, since the connection may complete between the check and here.
+                connected.TrySetException(ex);
             }
         };
+
+        TaskCompletionSource<object?> readStartedPromise = TaskCompletionSourceFactory.CreateNew<object?>();
+        Task pingTask = Task.CompletedTask;
 
         try
         {
@@ -145,9 +147,6 @@ public class EventPoller
             });
 
             const string seekMessage = "Locating the starting point of the query...";
-
-            TaskCompletionSource<object?> readStartedPromise = TaskCompletionSourceFactory.CreateNew<object?>();
-            Task pingTask = Task.CompletedTask;
 
             // The progress task runs only for a seek, which may download many waveforms before the
             // first set is returned.
@@ -249,12 +248,17 @@ public class EventPoller
                     .SelectMany(arr => arr)
                     .ToList();
                 
-                // The final group is written without the DownloadAfter check used inside the loop.
-                await CreatePQDIFRecordAsync(dataSourceFactory.Value, list);
+                // The same DownloadAfter check as inside the loop.
+                if (list[0].Waveform.TimeOfFirstPoint >= options.DownloadAfter)
+                    await CreatePQDIFRecordAsync(dataSourceFactory.Value, list);
             }
         }
         finally
         {
+            // Ends the seek progress reports when the read threw before the first set.
+            if (readStartedPromise.TrySetResult(null))
+                await pingTask;
+
             masterStation.Dispose();
         }
     }
@@ -537,7 +541,7 @@ public class EventPoller
                 IEnumerable<IONWaveformReader> readers = readerLookup[label];
 
                 if (!readers.Any())
-                    return;
+                    continue;
 
                 foreach (IONWaveformReader reader in readers)
                     await reader.UpdateCheckpointAsync(checkpoint);

@@ -48,7 +48,7 @@ public class TrendPoller(Dictionary<uint, TrendChannelMapping> ChannelMap, Dicti
 
         void ConnectionHandler(object? sender, EventArgs args)
         {
-            connected.SetResult(null);
+            connected.TrySetResult(null);
         }
 
         async void MasterStationException(object? sender, EventArgs<Exception> args)
@@ -62,7 +62,7 @@ public class TrendPoller(Dictionary<uint, TrendChannelMapping> ChannelMap, Dicti
             }
             else
             {
-                connected.SetException(ex);
+                connected.TrySetException(ex);
             }
         }
 
@@ -183,52 +183,63 @@ public class TrendPoller(Dictionary<uint, TrendChannelMapping> ChannelMap, Dicti
             return trendReaders.ReadAllAsync();
         }
 
-        await foreach (IONTrendReader.TrendRecord[] records in ReadRecordsAsync())
+        try
         {
-            // TrySetResult succeeds only once, so the pinger is stopped and awaited exactly one
-            // time, before the first batch is processed.
+            await foreach (IONTrendReader.TrendRecord[] records in ReadRecordsAsync())
+            {
+                // TrySetResult succeeds only once, so the pinger is stopped and awaited exactly one
+                // time, before the first batch is processed.
+                if (readStartedPromise.TrySetResult(null))
+                {
+                    await pingTask;
+                    await Program.LogAsync("Reading trend data from the device...");
+                }
+
+                if (records.Length == 0)
+                    continue;
+
+                IONTime timestamp = records[0].Timestamp;
+
+                // We have reached the last trend file that we need to download.
+                if ((DateTime)timestamp > pollingTarget)
+                    break;
+
+                // Don't download anything that the user has requested we skip.
+                if ((DateTime)timestamp < m_pollingOptions.DownloadAfter)
+                    continue;
+
+                // Batches are gathered until the date of the first batch's first record changes. Each
+                // flush writes one file per calendar day.
+                if (!stitchedRecords.Any())
+                {
+                    stitchedRecords.AddRange(records);
+                    continue;
+                }
+
+                DateTime? stitchedRecordsDate = stitchedRecords
+                    .SelectMany(record => record.TrendPoints)
+                    .Select(point => (DateTime?)point.Timestamp.ToDateTime().Date)
+                    .FirstOrDefault();
+
+                if (timestamp.ToDateTime().Date == stitchedRecordsDate)
+                {
+                    stitchedRecords.AddRange(records);
+                    continue;
+                }
+
+                await CreatePQDIFRecordAsync(dataSourceFactory.Value, stitchedRecords);
+
+                stitchedRecords.Clear();
+                stitchedRecords.AddRange(records);
+            }
+        }
+        catch
+        {
+            // Ends the seek progress reports when the read threw before the first batch.
             if (readStartedPromise.TrySetResult(null))
-            {
                 await pingTask;
-                await Program.LogAsync("Reading trend data from the device...");
-            }
 
-            if (records.Length == 0)
-                continue;
-
-            IONTime timestamp = records[0].Timestamp;
-
-            // We have reached the last trend file that we need to download.
-            if ((DateTime)timestamp > pollingTarget)
-                break;
-
-            // Don't download anything that the user has requested we skip.
-            if ((DateTime)timestamp < m_pollingOptions.DownloadAfter)
-                continue;
-
-            // Batches are gathered until the date of the first batch's first record changes. Each
-            // flush writes one file per calendar day.
-            if (!stitchedRecords.Any())
-            {
-                stitchedRecords.AddRange(records);
-                continue;
-            }
-
-            DateTime? stitchedRecordsDate = stitchedRecords
-                .SelectMany(record => record.TrendPoints)
-                .Select(point => (DateTime?)point.Timestamp.ToDateTime().Date)
-                .FirstOrDefault();
-
-            if (timestamp.ToDateTime().Date == stitchedRecordsDate)
-            {
-                stitchedRecords.AddRange(records);
-                continue;
-            }
-
-            await CreatePQDIFRecordAsync(dataSourceFactory.Value, stitchedRecords);
-
-            stitchedRecords.Clear();
-            stitchedRecords.AddRange(records);
+            throw;
         }
 
         // If TrySetResult still succeeds here, the reader yielded no batches at all.
@@ -560,7 +571,7 @@ public class TrendPoller(Dictionary<uint, TrendChannelMapping> ChannelMap, Dicti
                 IEnumerable<IONTrendReader> readers = readerLookup[label];
 
                 if (!readers.Any())
-                    return;
+                    continue;
 
                 foreach (IONTrendReader reader in readers)
                     await reader.UpdateCheckpointAsync(checkpoint);
