@@ -49,8 +49,8 @@ public class IONLogReader
         {
             // Example with rollover 1000 and position 950: start wraps to 49 and the range ends at
             // 949, the position just before the current one.
-            IONUInt position = await LazyPositionTask.Value, start = await ComputePositionAsync(position, 100), rollover = await ComputePositionAsync(position, -1);
-            IONRange range = new(start, rollover);
+            IONUInt position = await LazyPositionTask.Value, start = await ComputePositionAsync(position, 100), end = await ComputePositionAsync(position, -1);
+            IONRange range = new(start, end);
             IONLogArray records = await QueryRecordsAsync(range);
 
             // Null when the device returns nothing; full reads, timestamp reads and pruning then
