@@ -271,9 +271,8 @@ public class EventPoller
         // source builder for that label.
         foreach (IGrouping<string, WaveformRecord> inputGrouping in stitchedWaveforms.GroupBy(record => record.InputLabel))
         {
-            string chanelInstanceName = inputGrouping.Key;
             IEnumerable<IONWaveform> waveforms = inputGrouping.Select(record => record.Waveform);
-            observationBuilder.InsertWaveforms(chanelInstanceName, waveforms);
+            observationBuilder.InsertWaveforms(inputGrouping.Key, waveforms);
         }
 
         ObservationRecord observation = observationBuilder.Observation;
@@ -289,8 +288,7 @@ public class EventPoller
             
             try
             {
-                var fileNameParameters = new { observation.StartTime };
-                string fileName = options.EventFileNamingExpression.Interpolate(fileNameParameters);
+                string fileName = options.EventFileNamingExpression.Interpolate(new { observation.StartTime });
                 
                 await using (LogicalWriter writer = new(tempPath))
                 {
@@ -366,7 +364,7 @@ public class EventPoller
 
             // Logs whose position or rollover cannot be read are left out of reading and out of
             // the data source channels.
-            if (!await TryInitializeCacheAsync(waveformLog))
+            if (!await IsWaveformLogValidAsync(waveformLog))
                 continue;
 
             string safeModuleLabel = moduleLabel.ReplaceInvalidFileNameCharacters('_');
@@ -380,7 +378,7 @@ public class EventPoller
         }
     }
 
-    private static async ValueTask<bool> TryInitializeCacheAsync(IONLogClass waveformLog)
+    private static async ValueTask<bool> IsWaveformLogValidAsync(IONLogClass waveformLog)
     {
         try
         {
@@ -430,11 +428,10 @@ public class EventPoller
             return false;
 
         int sampleCount = previousWaveform.SamplePoints.Length;
-        double previousSamplingFrequency = AsDouble(previousWaveform.SamplingFrequency);
         // Duration spans from the first sample to the last, hence sampleCount - 1. For example,
         // 1024 samples at 15360 Hz last 1023 / 15360 = 0.0666015625 s, which rounds to 666016
         // ticks.
-        double previousWaveformDuration = (sampleCount - 1) / previousSamplingFrequency;
+        double previousWaveformDuration = (sampleCount - 1) / previousFrequency;
         long durationInTicks = (long)Math.Round(previousWaveformDuration * TimeSpan.TicksPerSecond);
         DateTime expectedTimeOfFirstPoint = previousWaveform.TimeOfFirstPoint.ToDateTime().AddTicks(durationInTicks);
         TimeSpan timestampMismatch = nextWaveform.TimeOfFirstPoint - expectedTimeOfFirstPoint;
@@ -442,7 +439,7 @@ public class EventPoller
         // 15360 Hz, the next waveform may start up to 2 / 15360 ≈ 130 µs after the expected time.
         // Only the upper bound is checked, so a next waveform that starts early or overlaps the
         // previous one always passes.
-        return timestampMismatch.TotalSeconds <= options.WaveformStitchingThreshold / previousSamplingFrequency;
+        return timestampMismatch.TotalSeconds <= options.WaveformStitchingThreshold / previousFrequency;
     }
 
     private async Task RunCacheTransactionAsync(List<WaveformRecord> checkpointRecords)
@@ -515,10 +512,7 @@ public class EventPoller
             if (ionList.Length % 2 != 0)
                 throw new Exception("Detected odd number of elements in checkpoint list.");
 
-            List<(string Label, IONUInt Checkpoint)> checkpointList = Enumerable
-                .Empty<object>()
-                .Select(obj => (Label: "", Checkpoint: default(IONUInt)))
-                .ToList();
+            List<(string Label, IONUInt Checkpoint)> checkpointList = [];
 
             for (int i = 0; i < ionList.Length; i += 2)
             {
@@ -568,7 +562,7 @@ public class EventPoller
     {
         if (masterStation.TryGetManagerClass(IONClassType.Power, out IONManagerClass? manager))
         {
-            IONModuleClass[] powerModules = await manager!.GetModuleClassesAsync();
+            IONModuleClass[] powerModules = await manager.GetModuleClassesAsync();
 
             foreach (IONModuleClass powerModule in powerModules)
             {
