@@ -15,8 +15,6 @@ using Gemstone.PQDIF.Physical;
 using Gemstone.StringExtensions;
 using Gemstone.Threading;
 using openMIC.SharedAssets;
-using IONTime = Gemstone.IONProtocol.IONTime;
-using IONUInt = Gemstone.IONProtocol.IONUInt;
 
 namespace IONDownloader.Trends;
 
@@ -84,11 +82,8 @@ public class TrendPoller(Dictionary<uint, TrendChannelMapping> ChannelMap, Dicti
         LogFunctions.LogConnectionSuccess($"Connected to ION meter \"{m_pollingOptions.DeviceAcronym}\"");
 
         DateTime meterTime = await masterStation.QueryCurrentTimeAsync();
-        DateTime pollingTime = meterTime;
         List<IONTrendReader> readerList = await GetTrendReadersAsync(masterStation).ToListAsync();
-        TrendReaderCollection trendReaders;
-
-        trendReaders = new TrendReaderCollection(readerList);
+        TrendReaderCollection trendReaders = new(readerList);
 
         // If there was a system crash while updating the cache,
         // runs the last interrupted cache transaction to completion.
@@ -96,7 +91,7 @@ public class TrendPoller(Dictionary<uint, TrendChannelMapping> ChannelMap, Dicti
 
         // Set the end of the download range to 10s ago to account for the current trend file,
         // which is always slightly behind the system time.
-        DateTime pollingTarget = pollingTime - TimeSpan.FromSeconds(10.0D);
+        DateTime pollingTarget = meterTime - TimeSpan.FromSeconds(10.0D);
 
         // The end of the range is the earlier of the user limit and ten seconds before meter time.
         // Meter time is used rather than local time, so clock skew between the hosts does not
@@ -328,7 +323,7 @@ public class TrendPoller(Dictionary<uint, TrendChannelMapping> ChannelMap, Dicti
         {
             // The file name comes from the observation start time, so a second write for the same
             // day replaces the earlier file.
-            string fileName = (m_pollingOptions.TrendFileNamingExpression!).Interpolate(new { observation.StartTime });
+            string fileName = m_pollingOptions.TrendFileNamingExpression.Interpolate(new { observation.StartTime });
 
             // Disposing the writer flushes and closes the temp file before it is moved.
             await using (LogicalWriter writer = new(tempPath))
@@ -366,7 +361,7 @@ public class TrendPoller(Dictionary<uint, TrendChannelMapping> ChannelMap, Dicti
             // Each reader gets its first record in this day, and its log position is written as
             // the checkpoint. This happens only after the file has been moved into the
             // destination.
-            List<IONTrendReader.TrendRecord>? checkpointRecords = stitchedRecords
+            List<IONTrendReader.TrendRecord> checkpointRecords = stitchedRecords
                 .GroupBy(trendRecord => trendRecord.Source)
                 .Select(grouping => grouping.First())
                 .ToList();
@@ -377,12 +372,10 @@ public class TrendPoller(Dictionary<uint, TrendChannelMapping> ChannelMap, Dicti
 
     private async IAsyncEnumerable<IONTrendReader> GetTrendReadersAsync(IONMasterStation masterStation)
     {
-        if (!masterStation.TryGetManagerClass(IONClassType.DataRecorder, out IONManagerClass dataRecorderManager))
+        if (!masterStation.TryGetManagerClass(IONClassType.DataRecorder, out IONManagerClass? dataRecorderManager))
             yield break;
 
-        Task<IONModuleClass[]> getModulesTask = dataRecorderManager.GetModuleClassesAsync();
-
-        foreach (IONModuleClass dataRecorderModule in await getModulesTask)
+        foreach (IONModuleClass dataRecorderModule in await dataRecorderManager.GetModuleClassesAsync())
         {
             IONUIntArray inputHandles = await dataRecorderModule.ReadInputHandlesAsync();
             bool trendingEnabled;
@@ -405,14 +398,12 @@ public class TrendPoller(Dictionary<uint, TrendChannelMapping> ChannelMap, Dicti
 
             foreach (IONUInt handle in inputHandles)
             {
-                string label;
-
                 // Handle 0 marks an unwired input. Handles that are already mapped are skipped so
                 // their labels are not read again.
                 if ((uint)handle == 0U || m_channelMap.ContainsKey((uint)handle))
                     continue;
 
-                label = (string)await masterStation.ReadLabelAsync((ushort)handle.Value);
+                string label = (string)await masterStation.ReadLabelAsync((ushort)handle.Value);
 
                 // Labels found in the label map are added to the shared channel map. Later modules
                 // and the PQDIF writers then find them by handle.
@@ -489,21 +480,21 @@ public class TrendPoller(Dictionary<uint, TrendChannelMapping> ChannelMap, Dicti
             IONString label = (IONString)record.Source.LogLabel;
             IONUInt checkpoint = record.LogPosition;
 
-            checkpointList[(i * 2)] = label;
-            checkpointList[(i * 2) + 1] = checkpoint;
+            checkpointList[i * 2] = label;
+            checkpointList[i * 2 + 1] = checkpoint;
         }
 
         IONDataStream dataStream = new();
         dataStream.KeyData = checkpointList;
 
         string destPath = Path.Combine(CacheFolder, JournalFileName);
-        string temPath = destPath + '~';
+        string tempPath = destPath + '~';
 
         // Writing to a side file and then moving it into place means the journal path holds either
         // nothing or a fully written image, never a partial one.
         byte[] dataImage = dataStream.BinaryImage();
-        File.WriteAllBytes(temPath, dataImage);
-        File.Move(temPath, destPath);
+        File.WriteAllBytes(tempPath, dataImage);
+        File.Move(tempPath, destPath);
 
         foreach (IONTrendReader.TrendRecord record in checkpointRecords)
             await record.Source.UpdateCheckpointAsync(record.LogPosition);
@@ -541,22 +532,14 @@ public class TrendPoller(Dictionary<uint, TrendChannelMapping> ChannelMap, Dicti
             if (checkpointList.Length % 2 != 0)
                 throw new Exception("Detected odd number of elements in checkpoint list.");
 
-            // HACK: Forceful type inference for the compiler.
-            List<(string Label, IONUInt Checkpoint)> checkpoints = [.. Enumerable.Empty<object>().Select(obj => ("", default(IONUInt)))];
+            List<(string Label, IONUInt Checkpoint)> checkpoints = [];
 
             for (int i = 0; i < checkpointList.Length; i += 2)
             {
-                IONString label;
-                IONUInt checkpoint;
-
-                if (checkpointList[i] is IONString)
-                    label = (IONString)checkpointList[i];
-                else
+                if (checkpointList[i] is not IONString label)
                     throw new Exception($"Error parsing journal file: expected label, got {checkpointList[i].Type}");
 
-                if (checkpointList[i + 1] is IONUInt)
-                    checkpoint = (IONUInt)checkpointList[i + 1];
-                else
+                if (checkpointList[i + 1] is not IONUInt checkpoint)
                     throw new Exception($"Error parsing journal file: expected checkpoint, got {checkpointList[i + 1].Type}");
 
                 checkpoints.Add(((string)label, checkpoint));
