@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using CommonDownloaderComponents;
 using Gemstone.Communication;
 using Gemstone.IONProtocol;

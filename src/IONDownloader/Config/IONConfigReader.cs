@@ -1,4 +1,3 @@
-using IONDownloader.Config;
 using Gemstone.IONProtocol;
 using Gemstone.IONProtocol.IONClasses;
 

@@ -1,5 +1,4 @@
 using Gemstone.PQDIF.Logical;
-using System.Text.Json.Serialization;
 
 namespace IONDownloader.Trends;
 

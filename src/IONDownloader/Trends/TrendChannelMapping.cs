@@ -1,7 +1,5 @@
 using Gemstone.IONProtocol;
 using Gemstone.PQDIF.Logical;
-using System.Buffers.Binary;
-using System.Text.Json.Serialization;
 
 namespace IONDownloader.Trends;
 
