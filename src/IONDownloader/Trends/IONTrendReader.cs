@@ -189,7 +189,7 @@ public class IONTrendReader
         /// </summary>
         /// <param name="source">Source of the trend.</param>
         /// <param name="timestamp">The timestamp of the trend record.</param>
-        /// <param name="trendPoints">Tend values.</param>
+        /// <param name="trendPoints">Trend values.</param>
         /// <param name="isFromCache">Indicates whether the record was read from the local cache.</param>
         /// <param name="logPosition">Position of the record in the ION log.</param>
         public TrendRecord(IONTrendReader source, IONTime timestamp, IONTrendPoint[] trendPoints, bool isFromCache, IONUInt logPosition)
