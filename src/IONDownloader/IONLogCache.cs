@@ -146,7 +146,7 @@ public class IONLogCache
 
             // This reads the first in-range record file in enumeration order, and gives null when
             // no cached record falls in range.
-            IONLogRecord? cachedFirstRecord = paths.Select(Path => new { Path, Position = ParseRecordName(Path) }).Where(record => record.Position is not null).Where(record => RecordWithinRange(record.Position.GetValueOrDefault())).Select(record => ReadRecord(record.Path)).FirstOrDefault();
+            IONLogRecord? cachedFirstRecord = paths.Select(path => new { Path = path, Position = ParseRecordName(path) }).Where(record => record.Position is not null).Where(record => RecordWithinRange(record.Position.GetValueOrDefault())).Select(record => ReadRecord(record.Path)).FirstOrDefault();
 
             // With no in-range record there is nothing to contradict the device, so the cache is
             // pruned rather than cleared.

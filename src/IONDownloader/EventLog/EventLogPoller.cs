@@ -101,7 +101,7 @@ public class EventLogPoller
 
         if (eventLogReader == null)
         {
-            await Program.LogAsync($"No valid event log reader found on the device.", log: true, logConsole: true);
+            await Program.LogAsync("No valid event log reader found on the device.", log: true, logConsole: true);
             return;
         }
 
@@ -146,7 +146,7 @@ public class EventLogPoller
         // take a while.
         if (Options.DownloadAfter > DateTime.MinValue)
         {
-            await Program.LogAsync($"Locating the starting point of the query...", logConsole: true);
+            await Program.LogAsync("Locating the starting point of the query...", logConsole: true);
             pingTask = Task.Run(() => ReportProgressPeriodically(readStartedPromise));
         }
         
@@ -166,7 +166,7 @@ public class EventLogPoller
                     if (readStartedPromise.TrySetResult(null))
                     {
                         await pingTask;
-                        await Program.LogAsync($"Reading event logs from the device...", logConsole: true);
+                        await Program.LogAsync("Reading event logs from the device...", logConsole: true);
                     }
                     
                     // Records past the cut-off end the read; this relies on the log being returned
